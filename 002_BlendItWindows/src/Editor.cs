@@ -628,6 +628,16 @@ public sealed partial class Editor : Window
         return null;
     }
 
+    /// <summary>
+    /// Walks up the visual tree from child to the nearest ancestor of type T, or null when there is
+    /// none.
+    /// </summary>
+    private static T? FindParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child != null && child is not T) child = System.Windows.Media.VisualTreeHelper.GetParent(child);
+        return child as T;
+    }
+
     private void InstallFraming()
     {
         image.MouseLeftButtonDown += (_, e) =>
@@ -751,7 +761,7 @@ public sealed partial class Editor : Window
                 int included = settings.Count(l => l.Visible);
                 string scope = previewSelectedOnly.IsChecked == true ? "selected" : "visible";
                 var rendered = await Task.Run(() => Compositor.Render(settings, width, height, 1200,
-                    path => cache[path], cancellationToken: cancellation.Token, autoBlend: autoBlend), cancellation.Token);
+                    path => cache[path], token: cancellation.Token, autoBlend: autoBlend), cancellation.Token);
                 // The result is shown only if the window is open, no save has started, and no
                 // newer edit has been queued since this request.
                 if (!closed && !busy && request == revision)
@@ -845,7 +855,7 @@ public sealed partial class Editor : Window
                     stage = "Blending exposures";
                     // The save decodes the full files through ImageIO.Read rather than the
                     // thumbnail cache.
-                    var output = Compositor.Render(layerSnapshot, width, height, edge, ImageIO.Read, renderProgress, autoBlend: autoBlend, imageSize: ImageIO.Size);
+                    var output = Compositor.Render(layerSnapshot, width, height, edge, ImageIO.Read, renderProgress, autoBlend: autoBlend, sourceSize: ImageIO.Size);
                     stage = "Writing the composite";
                     ImageIO.Save(output, destination, jpeg, s => ((IProgress<string>)fileProgress).Report(s));
                 });
