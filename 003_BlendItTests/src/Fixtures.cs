@@ -22,15 +22,15 @@ internal static class Fixtures
         return raster;
     }
 
-    public static Raster Solid(double value, int size = 64) => Make(size, size, (_, _) => new(value, value, value));
+    public static Raster Solid(double value) => Make(64, 64, (_, _) => new(value, value, value));
 
     public static Layer Layer(string path, Blend mode = Blend.Normal, double opacity = 1) => new() { Path = path, Name = path, Mode = mode, Opacity = opacity };
 
     /// <summary>
-    /// Renders on a square canvas of the given edge, loading each layer's raster from sources.
+    /// Renders on a 64×64 canvas, loading each layer's raster from sources.
     /// </summary>
-    public static Raster Render(Dictionary<string, Raster> sources, Layer[] layers, AutoBlendOptions? auto = null, int edge = 64) =>
-        Compositor.Render(layers, edge, edge, edge, path => sources[path], autoBlend: auto);
+    public static Raster Render(Dictionary<string, Raster> sources, Layer[] layers, AutoBlendOptions? auto = null) =>
+        Compositor.Render(layers, 64, 64, 64, path => sources[path], autoBlend: auto);
 
     /// <summary>
     /// Channel c of pixel (x, y) as a 0–1 value.
