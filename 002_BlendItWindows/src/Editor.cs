@@ -726,8 +726,9 @@ public sealed partial class Editor : Window
     private void UpdateCanvas()
     {
         if (busy) return;
+        var area = (FrameworkElement)image.Parent;
         var (width, height) = CanvasGeometry.Size(sourceWidth, sourceHeight, (CanvasShape)canvasShape.SelectedIndex,
-            image.ActualWidth, image.ActualHeight);
+            area.ActualWidth, area.ActualHeight);
         if (width == canvasWidth && height == canvasHeight) return;
         canvasWidth = width;
         canvasHeight = height;
