@@ -54,7 +54,7 @@ public static class Compositor
                         if (direct) raw = new(source.Pixels[p] / 65535.0, source.Pixels[p + 1] / 65535.0, source.Pixels[p + 2] / 65535.0);
                         else { if (!transform.Map(x, y, out sx, out sy)) continue; raw = new(source.Sample(sx, sy, 0) / 65535, source.Sample(sx, sy, 1) / 65535, source.Sample(sx, sy, 2) / 65535); }
                         if (index > 0 && autoBlend.MatchColors) raw = correction.Apply(raw);
-                        double ownership = layer.Opacity;
+                        double ownership = index == 0 ? 1 : layer.Opacity;
                         // Scales opacity by this layer's share of the strongest edge weight; the
                         // strongest layer keeps full opacity.
                         if (autoBlend.SoftenEdges) { double own = AutoBlend.Feather(sx, sy, source.Width, source.Height, autoBlend.EdgeSoftness), max = Math.Max(own, edgeWeights![y * w + x]); ownership *= max > 1e-6 ? own / max : 1; }

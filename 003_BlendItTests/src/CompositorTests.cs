@@ -12,8 +12,9 @@ public class CompositorTests
         var sources = new Dictionary<string, Raster> { ["base"] = Solid(.4), ["half"] = Solid(.5), ["white"] = Solid(1) };
         var layers = new[]
         {
-            // Multiply on the empty canvas would give black, so the base must be drawn Normal.
-            Layer("base", Blend.Multiply),
+            // Multiply on the empty canvas would give black, and partial opacity would mix in the
+            // black, so the base must be drawn Normal at full strength.
+            Layer("base", Blend.Multiply, .55),
             Layer("half", Blend.Multiply, .5),
             new Layer { Path = "white", Name = "hidden", Mode = Blend.Difference, Opacity = 1, Visible = false },
             Layer("white", Blend.Difference, 0),
