@@ -583,6 +583,9 @@ public sealed partial class Editor : Window
             System.Windows.DragDrop.DoDragDrop(list, data, System.Windows.DragDropEffects.Move);
             dragged = null;
         };
+        // A press on the handle that is released without a drag is forgotten, so a later move
+        // from another row cannot start a drag of the old layers.
+        list.PreviewMouseLeftButtonUp += (_, _) => { dragStart = null; dragged = null; };
         list.DragOver += (_, e) =>
         {
             e.Effects = e.Data.GetDataPresent(DragFormat) ? System.Windows.DragDropEffects.Move : System.Windows.DragDropEffects.None;
@@ -780,6 +783,9 @@ public sealed partial class Editor : Window
             // rerun on every edit and a popup would repeat.
             if (!closed && !busy) status.Text = "Preview failed: " + error.Message;
         }
+        // The finished source is released from the lifetime token. It is forgotten first if still
+        // current, so a later Cancel never reaches a disposed source.
+        finally { if (previewCancellation == cancellation) previewCancellation = null; cancellation.Dispose(); }
     }
 
     private void UpdatePath() { path.Text = destination; }
