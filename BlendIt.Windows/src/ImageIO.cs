@@ -83,13 +83,13 @@ public static class ImageIO
                 && source.Format != PixelFormats.Gray32Float
                 && source.Format != PixelFormats.Bgr101010)
             {
-                BitmapSource bytes = source.Format == PixelFormats.Rgb24
+                BitmapSource source8 = source.Format == PixelFormats.Rgb24
                     ? source : new FormatConvertedBitmap(source, PixelFormats.Rgb24, null, 0);
                 // Three bytes per pixel, so a 4000 × 3000 image needs 36,000,000 bytes; checked
                 // makes an oversized image throw instead of wrapping.
-                byte[] pixels = new byte[checked(bytes.PixelWidth * bytes.PixelHeight * 3)];
-                bytes.CopyPixels(pixels, bytes.PixelWidth * 3, 0);
-                return Raster.FromRgb24(bytes.PixelWidth, bytes.PixelHeight, pixels);
+                byte[] pixels = new byte[checked(source8.PixelWidth * source8.PixelHeight * 3)];
+                source8.CopyPixels(pixels, source8.PixelWidth * 3, 0);
+                return Raster.FromRgb24(source8.PixelWidth, source8.PixelHeight, pixels);
             }
 
             BitmapSource source16 = source.Format == PixelFormats.Rgb48
@@ -174,11 +174,11 @@ public static class ImageIO
         if (decoder.Frames.Count != 1 || frame.PixelWidth != width || frame.PixelHeight != height || frame.Format.BitsPerPixel != bits)
             throw new IOException("The saved file has unexpected dimensions or bit depth.");
 
-        byte[] first = new byte[checked(width * bits) / 8];
+        byte[] row = new byte[checked(width * bits) / 8];
         // Copying the first and last rows forces both ends of the pixel data to decode, so a
         // truncated file throws here.
-        frame.CopyPixels(new Int32Rect(0, 0, width, 1), first, first.Length, 0);
-        frame.CopyPixels(new Int32Rect(0, height - 1, width, 1), first, first.Length, 0);
+        frame.CopyPixels(new Int32Rect(0, 0, width, 1), row, row.Length, 0);
+        frame.CopyPixels(new Int32Rect(0, height - 1, width, 1), row, row.Length, 0);
         if (frame.ColorContexts is null || frame.ColorContexts.Count <= 0)
             throw new IOException("The output color profile was not embedded.");
     }
