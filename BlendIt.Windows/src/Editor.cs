@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using BlendIt.Core;
 using Microsoft.Win32;
-using WpfPanel = System.Windows.Controls.Panel;
 
 public sealed partial class Editor : Window
 {
@@ -400,7 +399,7 @@ public sealed partial class Editor : Window
     private List<Layer> Selected =>
         list.SelectedItems.Cast<Layer>().OrderBy(l => layers.IndexOf(l)).ToList();
 
-    private void AddSlider(WpfPanel panel, string name, double low, double high)
+    private void AddSlider(Panel panel, string name, double low, double high)
     {
         var label = new TextBlock { Margin = new Thickness(0, 6, 0, 2) };
         var slider = new Slider { Minimum = low, Maximum = high, Margin = new Thickness(0, 0, 0, 10) };
