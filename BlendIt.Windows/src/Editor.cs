@@ -609,11 +609,11 @@ public sealed partial class Editor : Window
             // window or stale ids.
             if (ids.Any(id => layers.All(l => l.Id != id))) return;
             var target = FindParent<System.Windows.Controls.ListBoxItem>(e.OriginalSource as System.Windows.DependencyObject);
-            int destination = target?.DataContext is Layer layer ? layers.IndexOf(layer) : layers.Count;
+            int destinationIndex = target?.DataContext is Layer layer ? layers.IndexOf(layer) : layers.Count;
             // Dropping on the lower half of a row inserts after that row. Dropping on empty space
             // appends at the end.
-            if (target != null && e.GetPosition(target).Y > target.ActualHeight / 2) destination++;
-            Move(ids, Math.Min(destination, layers.Count));
+            if (target != null && e.GetPosition(target).Y > target.ActualHeight / 2) destinationIndex++;
+            Move(ids, Math.Min(destinationIndex, layers.Count));
             e.Handled = true;
         };
     }
@@ -685,7 +685,7 @@ public sealed partial class Editor : Window
             var updates = new Progress<string>(text => { if (!closed) status.Text = text; });
             // Decoding runs off the UI thread. It builds a separate dictionary and swaps it in
             // only once every input has loaded, so Preview never reads a partly filled cache.
-            var loaded = await Task.Run(() =>
+            var thumbnails = await Task.Run(() =>
             {
                 var cache = new Dictionary<string, Raster>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < manifest.Inputs.Length; i++)
@@ -700,10 +700,10 @@ public sealed partial class Editor : Window
             }, lifetime.Token);
             // The field is replaced on the UI thread. A render that starts later always sees the
             // complete set keyed by input path, compared without regard to case.
-            cache = loaded;
+            cache = thumbnails;
             // Setting loaded opens QueuePreview and enables saving. Until it is set, edits only
             // update the controls.
-            this.loaded = true;
+            loaded = true;
             save.IsEnabled = true;
             QueuePreview();
         }
